@@ -53,6 +53,58 @@ public class PlatformInteraction : InteractionMode
         platformHologramEnd.strip.SetActive(false);
     }
 
+    public override unsafe bool ModeUpdate()
+    {
+        World world = SystemHolder.instance.world;
+        PlatformBehaviour targetPlatformBehaviour = getPlatformUnderCursor();
+        Prop* targetPlatform = targetPlatformBehaviour == null ? null : targetPlatformBehaviour.propHandle.p;
+        Utils.PlacementInfo attachSurfaceAtCursor = Utils.GetAttachSurfaceAtCursor(currentInteractionRange);
+        FinalPositions finalPositions = calculateFinalPositions(targetPlatformBehaviour, attachSurfaceAtCursor);
+        Prop* startPlatform = startPosition.isPlatform ? startPosition.u.platform.tryGet(world) : null;
+        bool targetIsStart = targetPlatform != null && targetPlatform == startPlatform;
+        bool segmentTooLong = !startPosition.isInvalid() && finalPositions.end != Utils.INVALID_VECTOR3 &&
+            Vector3.Distance(finalPositions.start, finalPositions.end) > maxSegmentLength;
+        bool tryingToPlaceSecondFloatingPlatform = startPlatform != null && !startPlatform->grounded &&
+            !finalPositions.endIdentifier.isPlatform && !finalPositions.endIdentifier.grounded;
+        updateHolograms(targetPlatformBehaviour, finalPositions.start, finalPositions.end, segmentTooLong || tryingToPlaceSecondFloatingPlatform || targetIsStart);
+        updateToolLabels(targetPlatform, targetIsStart, attachSurfaceAtCursor, segmentTooLong, tryingToPlaceSecondFloatingPlatform);
+
+        if (startPosition.isInvalid())
+        {
+            if (InputFixed.GetMouseButtonDown(1) && targetPlatform != null)
+            {
+                SystemHolder.instance.inputActionManager.add(new RemovePropData() { prop = new PropNetworkIdentifier(targetPlatform) });
+                return true;
+            }
+            if (InputFixed.GetMouseButtonDown(0) && (targetPlatform != null || attachSurfaceAtCursor.valid))
+            {
+                startPosition = targetPlatform != null ?
+                    new PlatformPointNetworkIdentifier(targetPlatform) : new PlatformPointNetworkIdentifier(finalPositions.start, true);
+                return true;
+            }
+            return false;
+        }
+
+        _currentInteractionRange = Mathf.Clamp(_currentInteractionRange + Input.mouseScrollDelta.y * interactionRangeStep, minInteractionRange, maxInteractionRange);
+        if (InputFixed.GetMouseButtonDown(1))
+        {
+            startPosition = PlatformPointNetworkIdentifier.INVALID;
+            return true;
+        }
+        if (InputFixed.GetMouseButtonDown(0) && finalPositions.end != Utils.INVALID_VECTOR3 &&
+            !segmentTooLong && !tryingToPlaceSecondFloatingPlatform && !targetIsStart)
+        {
+            SystemHolder.instance.inputActionManager.add(new PlacePlatformSegmentData()
+            {
+                from = startPosition,
+                to = finalPositions.endIdentifier
+            });
+            startPosition = PlatformPointNetworkIdentifier.INVALID;
+            return true;
+        }
+        return false;
+    }
+
     unsafe void updateToolLabels(
         Prop* targetPlatform,
         bool targetPlatformIsInvalidConnectionTarget,
