@@ -12,7 +12,6 @@ public class Host
     public readonly PlayerObject player;
     public readonly GameHud hud;
     public readonly InteractionModeSelector selector;
-    public readonly MoveObjectInteraction move;
     public readonly PipeInteraction pipe;
 
     public Host()
@@ -47,16 +46,16 @@ public class Host
             return mode;
         }
         var superTool = Mode<SuperTool>();
-        move = Mode<MoveObjectInteraction>();
+        var move = Mode<MoveObjectInteraction>();
         move.hologramInstance = new GameObject("MoveHologram");
         move.hologramInstance.AddComponent<HologramProp>();
         var placer = Mode<ObjectPlacerInteraction>();
         placer.hologramPrefab = Child(prefabs, "PlacerHologram");
         pipe = Mode<PipeInteraction>();
         (pipe.mainCamera, pipe.goodPlacement, pipe.badPlacement) = (camera, new Material { name = "good" }, new Material { name = "bad" });
-        pipe.pipeHologramPrefab = Child(prefabs, "PipeHologram");
-        pipe.pipeHologramPrefab.AddComponent<FakePipeBody>().pipeMesh = Child(pipe.pipeHologramPrefab, "PipeMesh");
-        pipe.pipeHologramPrefab.GetComponent<FakePipeBody>().pipeMesh.AddComponent<MeshRenderer>();
+        var pipeMesh = Child(pipe.pipeHologramPrefab = Child(prefabs, "PipeHologram"), "PipeMesh");
+        pipeMesh.AddComponent<MeshRenderer>();
+        pipe.pipeHologramPrefab.AddComponent<FakePipeBody>().pipeMesh = pipeMesh;
         var platformHologram = Child(prefabs, "PlatformHologram").AddComponent<PlatformHologram>();
         (platformHologram.landing, platformHologram.strip) = (Child(platformHologram.gameObject, "Landing"), Child(platformHologram.gameObject, "Strip"));
         Resources.registered["PlatformHologram"] = platformHologram;
@@ -91,7 +90,6 @@ public class Host
                 case "click": Input.mouseButtonsDown.Add(int.Parse(words[++i])); break;
                 case "key": Input.keysDown.Add(Enum.Parse<KeyCode>(words[++i])); break;
                 case "scroll": Input.mouseScrollDelta = new Vector2(0, float.Parse(words[++i])); break;
-                default: return "unknown command: " + words[i];
             }
         }
         EngineLoop.RunFrame();

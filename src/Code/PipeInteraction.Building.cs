@@ -68,7 +68,7 @@ public partial class PipeInteraction
         }
         temporaryPipeBody.start = from.transform.position;
         temporaryPipeBody.valid = true;
-        var froms = new[] { from.transform, from.transform.parent, end?.transform, end?.transform.parent };
+        var froms = new[] { from.transform, from.transform.parent, (end ?? from).transform, (end ?? from).transform.parent };
         bool tooLong = Vector3.Distance(temporaryPipeBody.start, temporaryPipeBody.toPos) > maxPipeLength;
         bool clear = PipePathIsClear(froms, temporaryPipeBody.start, temporaryPipeBody.toPos, pipeRadius);
         UpdatePipeMeshMaterial(!tooLong && clear);

@@ -55,12 +55,11 @@ public class PlatformInteraction : InteractionMode
 
     public override unsafe bool ModeUpdate()
     {
-        World world = SystemHolder.instance.world;
-        PlatformBehaviour targetPlatformBehaviour = getPlatformUnderCursor();
+        var targetPlatformBehaviour = getPlatformUnderCursor();
         Prop* targetPlatform = targetPlatformBehaviour == null ? null : targetPlatformBehaviour.propHandle.p;
-        Utils.PlacementInfo attachSurfaceAtCursor = Utils.GetAttachSurfaceAtCursor(currentInteractionRange);
-        FinalPositions finalPositions = calculateFinalPositions(targetPlatformBehaviour, attachSurfaceAtCursor);
-        Prop* startPlatform = startPosition.isPlatform ? startPosition.u.platform.tryGet(world) : null;
+        var attachSurfaceAtCursor = Utils.GetAttachSurfaceAtCursor(currentInteractionRange);
+        var finalPositions = calculateFinalPositions(targetPlatformBehaviour, attachSurfaceAtCursor);
+        Prop* startPlatform = startPosition.isPlatform ? startPosition.u.platform.tryGet(SystemHolder.instance.world) : null;
         bool targetIsStart = targetPlatform != null && targetPlatform == startPlatform;
         bool segmentTooLong = !startPosition.isInvalid() && finalPositions.end != Utils.INVALID_VECTOR3 &&
             Vector3.Distance(finalPositions.start, finalPositions.end) > maxSegmentLength;

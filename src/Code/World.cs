@@ -108,17 +108,7 @@ public unsafe class World
     public Node* get(NodeHandle handle) => handle.p;
     public ConnectionPoint* get(ConnectionPointHandle handle) => handle.p;
 
-    public Prop* find(long id)
-    {
-        foreach (var handle in props)
-        {
-            if (handle.p->id == id)
-            {
-                return handle.p;
-            }
-        }
-        return null;
-    }
+    public Prop* find(long id) => props.FirstOrDefault(handle => handle.p->id == id).p;
 
     public Prop* add(PropPrototypeId prototypeId, Vector3 position, Vector3 rotation)
     {

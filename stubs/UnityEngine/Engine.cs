@@ -60,11 +60,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o)
         {
-            if (o is Component c)
-            {
-                c.gameObject.components.Remove(c);
-                return;
-            }
             var g = (GameObject)o;
             g.transform.parent = null;
             g.Remove();
@@ -121,7 +116,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInParent<T>() => GetComponent<T>() ?? (transform.parent == null ? default : transform.parent.GetComponentInParent<T>());
         internal Component Clone() => (Component)MemberwiseClone();
     }
@@ -210,10 +204,7 @@ namespace UnityEngine
         public Material material;
     }
 
-    public struct LayerMask
-    {
-        public int value;
-    }
+    public struct LayerMask { }
 
     public static class Resources
     {
@@ -221,7 +212,7 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => registered.GetValueOrDefault(path) as T;
     }
 
-    public enum KeyCode { None, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
+    public enum KeyCode { None, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, E = 101, Q = 113 }
 
     public static class Input
     {
