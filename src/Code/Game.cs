@@ -17,7 +17,7 @@ public class SystemHolder : MonoBehaviour
 public class PlayerObject : MonoBehaviour
 {
     public Camera playerCamera;
-    public RaycastHit[] raycastHits = new RaycastHit[0];
+    public RaycastHit[] raycastHits;
     public int raycastHitsCount;
 
     void Update()

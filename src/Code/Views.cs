@@ -6,7 +6,7 @@ public unsafe class PropBehaviour : MonoBehaviour
 {
     public PropHandle propHandle;
 
-    void Update()
+    protected void Update()
     {
         transform.position = propHandle.p->position;
         transform.eulerAngles = propHandle.p->rotation;

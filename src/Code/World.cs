@@ -176,7 +176,6 @@ public unsafe struct ConnectionPointNetworkIdentifier
     public ConnectionPointNetworkIdentifier(ConnectionPoint* connectionPoint)
     {
         propId = connectionPoint->prop->id;
-        node = 0;
         point = connectionPoint->index;
     }
 
@@ -201,13 +200,13 @@ public unsafe struct PlatformPointNetworkIdentifier
     public bool isPlatform, grounded;
     bool valid;
 
-    public PlatformPointNetworkIdentifier(Prop* platform) : this()
+    public PlatformPointNetworkIdentifier(Prop* platform)
     {
         u.platform = new PropNetworkIdentifier(platform);
         isPlatform = valid = true;
     }
 
-    public PlatformPointNetworkIdentifier(Vec3f position, bool grounded) : this()
+    public PlatformPointNetworkIdentifier(Vec3f position, bool grounded)
     {
         u.position = position;
         this.grounded = grounded;

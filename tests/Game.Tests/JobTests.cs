@@ -47,8 +47,7 @@ public class JobTests
         interactable.GetPrimaryVerb(out var text, out var enabled);
         Assert.True(disintegrate.CanBeDisintegrated(null) && interactable.IsInteractable(null) && enabled);
         Assert.Equal(("DI", (InventoryItemPrototypeId)7, "Use"), (target.calls, disintegrate.GetCost(null), text));
-        Assert.Same(target.gameObject, disintegrate.GetGameObject());
-        Assert.Same(target.gameObject, interactable.GetGameObject());
+        Assert.Equal((target.gameObject, target.gameObject), (disintegrate.GetGameObject(), interactable.GetGameObject()));
     }
 
     [Fact]
