@@ -73,7 +73,7 @@ public class Host
         }
     }
 
-    // One frame: "at X Y Z", "look X Y Z", "click 0|1", "key NAME", "scroll N", several to a line; "props" lists the world and runs no frame.
+    // One frame of the README's commands; "props" lists the world and runs no frame.
     public string Frame(string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -17,6 +17,7 @@ public class MoveObjectInteraction : InteractionMode
     public override void DeactivateMode()
     {
         base.DeactivateMode();
+        selectedSomething = false;
         hologramInstance.GetComponentInChildren<HologramProp>().DestroyHologram();
     }
 

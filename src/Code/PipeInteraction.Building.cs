@@ -44,7 +44,7 @@ public partial class PipeInteraction
             gameHud.ChangeLeftClickPrompt("Pick up pipe", true);
             gameHud.ChangeRightClickPrompt("Remove pipe", true);
             var removal = new RemovePropData { prop = new PropNetworkIdentifier(pipeHit.pipe.propHandle.p) };
-            if (InputFixed.GetMouseButtonDown(0))
+            if (InputFixed.GetMouseButtonDown(0) && world.get(pipeHit.farthest)->connectedTo != ConnectionPointHandle.Null)
             {
                 buildingFromHandle = new ConnectionPointNetworkIdentifier(world.get(world.get(pipeHit.farthest)->connectedTo));
             }

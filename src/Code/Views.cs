@@ -76,10 +76,11 @@ public unsafe class PipeBody : PropBehaviour
     {
         Node* node = SystemHolder.instance.world.get(propHandle.p->getNode(0));
         ConnectionPointHandle a = node->getConnectionPoint(0), b = node->getConnectionPoint(1);
-        return Vector3.Distance(end(a), location) > Vector3.Distance(end(b), location) ? a : b;
+        return Vector3.Distance(end(a, location), location) > Vector3.Distance(end(b, location), location) ? a : b;
     }
 
-    static Vector3 end(ConnectionPointHandle point) => point.p->connectedTo.p->body().transform.position;
+    // A loose end counts as at the location.
+    static Vector3 end(ConnectionPointHandle point, Vector3 location) => point.p->connectedTo == ConnectionPointHandle.Null ? location : point.p->connectedTo.p->body().transform.position;
 }
 
 public class PipeBodySelectionRedirect : MonoBehaviour

@@ -283,6 +283,10 @@ public class PlacePipeData : InputAction
 
     public override unsafe void apply(World world)
     {
+        if (from.tryGet(world) == null || to != null && to.Value.tryGet(world) == null)
+        {
+            return;
+        }
         if (to == null)
         {
             to = new ConnectionPointNetworkIdentifier { propId = world.add(PropPrototypeId.IntermediatePipeSphere, position, Vector3.zero)->id };
@@ -305,6 +309,10 @@ public class PlacePlatformSegmentData : InputAction
 
     public override unsafe void apply(World world)
     {
+        if (from.getPosition(world) == Utils.INVALID_VECTOR3 || to.getPosition(world) == Utils.INVALID_VECTOR3)
+        {
+            return;
+        }
         Prop* a = platform(world, from), b = platform(world, to);
         Prop* segment = world.add(PropPrototypeId.PlatformSegment, ((Vector3)a->position + b->position) / 2, Vector3.zero);
         segment->segmentFrom = a->id;

@@ -212,7 +212,7 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => registered.GetValueOrDefault(path) as T;
     }
 
-    public enum KeyCode { None, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, E = 101, Q = 113 }
+    public enum KeyCode { Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, E = 101, Q = 113 }
 
     public static class Input
     {
@@ -224,7 +224,7 @@ namespace UnityEngine
     }
 }
 
-// PipeInteraction.cs names this namespace in a using line; it needs a type to exist.
+// Named in a using line of PipeInteraction.cs.
 namespace UnityEngine.Rendering
 {
     enum Unused { }

@@ -75,7 +75,7 @@ public class JobTests
         Assert.Equal("Move Machine mode | Can't place here | Cancel placement", Play("look 0 10 6"));
         var moved = "#1 BioVat at (3.00, -0.00, 6.00) rot (0.00, 49.00, 0.00) free free";
         Assert.Equal(moved, Play("look 3 0 6", "click 0", "props"));
-        Assert.Equal(moved, Play("look 3 0.5 6", "click 0", "look -3 0 6", "click 1", "click 0", "props"));
+        Assert.Equal(moved, Play("look 3 0.5 6", "click 0", "key Alpha1", "key Alpha2", "click 0", "look -3 0 6", "click 1", "click 0", "props"));
     }
 
     [Fact]
