@@ -1,7 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using UnityEngine.PlayerLoop;
-using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 
 public partial class PipeInteraction : InteractionMode
@@ -101,24 +99,24 @@ public partial class PipeInteraction : InteractionMode
         }
         else //are we targetting a splinepipe middle sphere?
         {
-            var isps = player.raycastHits[0].collider.GetComponentInParent<IntermediatePipeSphereBehaviour>();
-            if (isps != null)
+            var sphere = player.raycastHits[0].collider.GetComponentInParent<IntermediatePipeSphereBehaviour>();
+            if (sphere != null)
             {
                 unsafe
                 {
                     var world = SystemHolder.instance.world;
-                    Prop* uwu = isps.propHandle.p;
-                    Node* owo = world.get(uwu->getNode(0));
-                    ConnectionPoint* whats_this = world.get(owo->getConnectionPoint(0));
-                    ConnectionPoint* hewwo = world.get(owo->getConnectionPoint(1));
+                    Prop* sphereProp = sphere.propHandle.p;
+                    Node* node = world.get(sphereProp->getNode(0));
+                    ConnectionPoint* firstPoint = world.get(node->getConnectionPoint(0));
+                    ConnectionPoint* secondPoint = world.get(node->getConnectionPoint(1));
 
-                    if (whats_this->connectedTo == ConnectionPointHandle.Null)
+                    if (firstPoint->connectedTo == ConnectionPointHandle.Null)
                     {
-                        return whats_this->body();
+                        return firstPoint->body();
                     }
-                    if (hewwo->connectedTo == ConnectionPointHandle.Null)
+                    if (secondPoint->connectedTo == ConnectionPointHandle.Null)
                     {
-                        return hewwo->body();
+                        return secondPoint->body();
                     }
                 }
             }

@@ -224,12 +224,6 @@ namespace UnityEngine
     }
 }
 
-// Named in a using line of PipeInteraction.cs.
-namespace UnityEngine.Rendering
-{
-    enum Unused { }
-}
-
 namespace UnityEngine.PlayerLoop
 {
     // The engine's frame: Start once, then Update of every active, enabled MonoBehaviour; then the frame's input is spent.
