@@ -146,7 +146,7 @@ public class PlatformInteraction : InteractionMode
             }
             else if (tryingToPlaceSecondFloatingPlatform)
             {
-                gameHud.ChangeLeftClickPrompt($"Next segment must be grounded", true);
+                gameHud.ChangeLeftClickPrompt("Next segment must be grounded", true);
             }
             else if (targetPlatform != null)
             {
@@ -233,7 +233,7 @@ public class PlatformInteraction : InteractionMode
                     toReturn.endIdentifier = new PlatformPointNetworkIdentifier(targetPlatformBehaviour.propHandle.p);
                     Vector3 endPos = toReturn.endIdentifier.getPosition(world);
                     if (endPos == Utils.INVALID_VECTOR3 ||
-                        (endPos - toReturn.start).sqrMagnitude > 15 * 15)
+                        (endPos - toReturn.start).sqrMagnitude > maxSegmentLength * maxSegmentLength)
                     {
                         toReturn.endIdentifier = PlatformPointNetworkIdentifier.INVALID;
                     }
@@ -267,16 +267,15 @@ public class PlatformInteraction : InteractionMode
 
     private static Vector3 calculateOffsetPosition(Utils.PlacementInfo attachSurface)
     {
-        float offsetForHeight = 0;
         float yCleannessFactor = Mathf.Abs(attachSurface.normal.y);
-        offsetForHeight = Mathf.Lerp(1f, 0.1f, yCleannessFactor);
+        float offsetForHeight = Mathf.Lerp(1f, 0.1f, yCleannessFactor);
         return attachSurface.position + attachSurface.normal * offsetForHeight;
     }
 
     PlatformBehaviour getPlatformUnderCursor()
     {
         var player = SystemHolder.instance.playerObject;
-        if ((player.raycastHitsCount == 0))
+        if (player.raycastHitsCount == 0)
         {
             return null;
         }
