@@ -57,7 +57,6 @@ public class ObjectPlacerInteraction : InteractionMode
 
 
         prefabBar.Add(buildingSelectLeftPrompt);
-        int i = 0;
         foreach (PropPrototypeId id in buildingOptions)
         {
             VisualElement label = new VisualElement()
@@ -67,7 +66,6 @@ public class ObjectPlacerInteraction : InteractionMode
             label.AddToClassList("square-icon");
             label.style.backgroundImage = new StyleBackground(Resources.Load<Sprite>("Sprites/icon-" + id.ToString().ToLower()));
             prefabBar.AddSelectableElementToArray(label);
-            i++;
         }
         prefabBar.Add(buildingSelectRightPrompt);
 
@@ -106,8 +104,7 @@ public class ObjectPlacerInteraction : InteractionMode
 
     private void SpawnHologram()
     {
-        var h = Instantiate(hologramPrefab);
-        hologram = h;
+        hologram = Instantiate(hologramPrefab);
     }
 
     protected virtual void ChangeSelection(int step)
