@@ -219,7 +219,7 @@ public class PlatformInteraction : InteractionMode
             if (startPosition.isPlatform)
             {
                 toReturn.start = startPosition.u.platform.tryGet(world) != null ?
-                (Vector3)startPosition.u.platform.tryGet(world)->position : Utils.INVALID_VECTOR3;
+                startPosition.u.platform.tryGet(world)->position : Utils.INVALID_VECTOR3;
             }
             else
             {
@@ -250,7 +250,7 @@ public class PlatformInteraction : InteractionMode
             && toReturn.endIdentifier.getPosition(world) == Utils.INVALID_VECTOR3)
         {
             //otherwise, first target infinity
-            toReturn.endIdentifier = new PlatformPointNetworkIdentifier((Vec3f)(interactorTransform.position + interactorTransform.forward * currentInteractionRange), false);
+            toReturn.endIdentifier = new PlatformPointNetworkIdentifier(interactorTransform.position + interactorTransform.forward * currentInteractionRange, false);
         }
 
         toReturn.end = toReturn.endIdentifier.getPosition(world);
